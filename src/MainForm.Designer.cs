@@ -121,13 +121,13 @@ namespace IEProxyManagerWin
         
         private void LoadSettings()
         {
-            Settings1.Default.Reload();
+            Settings.Default.Reload();
 
             rules.Clear();
 
             string defaultProxy = null;
 
-            foreach (string r in Settings1.Default.Rules)
+            foreach (string r in Settings.Default.Rules)
             {
                 try
                 {
@@ -165,20 +165,20 @@ namespace IEProxyManagerWin
 
             rules.Add(new Configuration.RuleElement() { Name = "Default", IpFilter = "*", Proxy = (defaultProxy == null ? "" : defaultProxy) });
 
-            timeout = Settings1.Default.Timeout;
+            timeout = Settings.Default.Timeout;
         }
 
         private void SaveSettings()
         {
-            Settings1.Default.Rules = new System.Collections.Specialized.StringCollection();
+            Settings.Default.Rules = new System.Collections.Specialized.StringCollection();
 
             foreach (Configuration.RuleElement rule in rules)
             {
-                Settings1.Default.Rules.Add(rule.Name + ";" + rule.IpFilter + ";" + rule.Proxy);
+                Settings.Default.Rules.Add(rule.Name + ";" + rule.IpFilter + ";" + rule.Proxy);
             }
 
-            Settings1.Default.Timeout = timeout;
-            Settings1.Default.Save();
+            Settings.Default.Timeout = timeout;
+            Settings.Default.Save();
         }
 
         private void PrintRules()
