@@ -85,7 +85,8 @@ namespace IEProxyManagerWin
 
         private void Start(bool silent = false)
         {
-            worker = new Worker(rules, timeout, ShowInfo);
+            // The worker's reports reach the tray on the form's thread, which paints the balloon.
+            worker = new Worker(rules, timeout, (msgType, message) => BeginInvoke(new Worker.MessageDelegate(ShowInfo), msgType, message));
             workerThread = new System.Threading.Thread(worker.Run);
 
             if (!silent)
@@ -206,6 +207,7 @@ namespace IEProxyManagerWin
             Stop(silent: false, message: "Closing Application...");
             System.Threading.Thread.Sleep(1000);
 
+            notifyIcon.Dispose();
             Close();
         }
 
