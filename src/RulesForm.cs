@@ -49,7 +49,7 @@ namespace IEProxyManagerWin
         public static bool IsValidProxyAddress(string proxy)
         {
             Match match = Regex.Match(proxy, "^[a-zA-Z0-9]([a-zA-Z0-9.-]*[a-zA-Z0-9])?:([0-9]{1,5})$");
-            return match.Success && int.Parse(match.Groups[2].Value) >= 1 && int.Parse(match.Groups[2].Value) <= 65535;
+            return match.Success && int.Parse(match.Groups[2].Value) is >= 1 and <= 65535;
         }
 
         public void Add(List<RuleElement> rules)
