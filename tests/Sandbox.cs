@@ -24,7 +24,6 @@ namespace IEProxyManagerWin.Tests
             string folder = Path.Combine(Path.GetTempPath(), "IEProxyManagerWin.Tests-" + Guid.NewGuid());
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(folder, "registry"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(folder, "config"));
             // A failed assertion inside a modal loop ends the test instead of opening an error dialog.
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
         }
