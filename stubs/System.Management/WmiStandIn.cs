@@ -52,10 +52,10 @@ namespace System.Management
             Match select = Regex.Match(query, @"^\s*SELECT\s+.+?\s+FROM\s+(\w+)\s*(?:WHERE\s+(.*))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!select.Success) { throw new ArgumentException("Invalid query: " + query); }
 
+            tokens = Regex.Matches(select.Groups[2].Value, @"'(?:\\.|[^'\\])*'|!=|<>|=|\w+").Cast<Match>().Select(t => t.Value).ToList();
             List<ManagementObject> found = new List<ManagementObject>();
             foreach (Dictionary<string, object> values in Instances(select.Groups[1].Value))
             {
-                tokens = Regex.Matches(select.Groups[2].Value, @"'(?:\\.|[^'\\])*'|!=|<>|=|\w+").Cast<Match>().Select(t => t.Value).ToList();
                 next = 0;
                 if (tokens.Count == 0 || Condition(values)) { found.Add(new ManagementObject(values)); }
             }
