@@ -90,7 +90,8 @@ namespace IEProxyManagerWin.Tests
                 // The worker's reports wait for the form's own thread, which paints the balloon.
                 System.Threading.Thread.Sleep(1500);
                 Assert.Equal("Monitoring Started: 2 rules loaded", Balloon(form));
-                PumpUntil(() => Balloon(form).StartsWith("IP Address: " + WorkerTests.Address() + "\r\nRule: Default ("));
+                string report = "IP Address: " + WorkerTests.Address() + "\r\nRule: Default (";
+                PumpUntil(() => Balloon(form).StartsWith(report));
                 Assert.True(Get<Worker>(form, "worker").Running);
             });
         }
