@@ -134,13 +134,14 @@ namespace IEProxyManagerWin
         {
             List<ManagementObject> physicalAdapters = new List<ManagementObject>();
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"SELECT * FROM   Win32_NetworkAdapter 
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"SELECT * FROM   Win32_NetworkAdapter 
                                                      WHERE  Manufacturer != 'Microsoft' 
                                                      AND NOT PNPDeviceID LIKE 'ROOT\\%'");
 
             try
             {
-                foreach (ManagementObject queryObj in searcher.Get()) { physicalAdapters.Add(queryObj); }
+                using ManagementObjectCollection results = searcher.Get();
+                foreach (ManagementObject queryObj in results) { physicalAdapters.Add(queryObj); }
             }
             catch (Exception) { return physicalAdapters; }
 
@@ -151,17 +152,18 @@ namespace IEProxyManagerWin
         {
             foreach (ManagementObject queryObj in GetPhysicalNetworkAdapters())
             {
-                // Status 2 is the connected state. The boxed ushort must be unboxed as ushort
-                // before widening.
-                if ((ulong)(ushort)queryObj.Properties["NetConnectionStatus"].Value == 2)
+                // Status 2 is the connected state. An adapter that reports no status reads as null
+                // and counts as not connected.
+                if ((queryObj.Properties["NetConnectionStatus"].Value as ushort?) == 2)
                 {
                     string macAddress = (string)queryObj.Properties["MACAddress"].Value;
 
-                    ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(@"SELECT IPAddress FROM Win32_NetworkAdapterConfiguration
+                    using ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(@"SELECT IPAddress FROM Win32_NetworkAdapterConfiguration
                                                              WHERE MACAddress = '" + macAddress + "'");
                     try
                     {
-                        foreach (ManagementBaseObject queryObj2 in searcher2.Get())
+                        using ManagementObjectCollection results2 = searcher2.Get();
+                        foreach (ManagementBaseObject queryObj2 in results2)
                         {
                             string[] strIPList = (string[])(queryObj2["IPAddress"]);
                             // Only the first address of the first configuration is used, which is

@@ -1,6 +1,7 @@
 // Stand-in for the framework's System.Management (WMI), whose searcher Mono leaves unimplemented.
 // It answers WQL queries on Win32_NetworkAdapter and Win32_NetworkAdapterConfiguration from this
 // machine's network interfaces, evaluating their WHERE clause (=, !=, LIKE with %, NOT, AND).
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -39,7 +40,19 @@ namespace System.Management
         internal ManagementObject(Dictionary<string, object> values) : base(values) { }
     }
 
-    public class ManagementObjectSearcher
+    // Holds the answers of one query; there is nothing to release.
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly List<ManagementObject> found;
+
+        internal ManagementObjectCollection(List<ManagementObject> found) { this.found = found; }
+
+        public IEnumerator GetEnumerator() => found.GetEnumerator();
+
+        public void Dispose() { }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string query;
         private List<string> tokens;
@@ -47,7 +60,7 @@ namespace System.Management
 
         public ManagementObjectSearcher(string queryString) { query = queryString; }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match select = Regex.Match(query, @"^\s*SELECT\s+.+?\s+FROM\s+(\w+)\s*(?:WHERE\s+(.*))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!select.Success) { throw new ArgumentException("Invalid query: " + query); }
@@ -59,8 +72,10 @@ namespace System.Management
                 next = 0;
                 if (tokens.Count == 0 || Condition(values)) { found.Add(new ManagementObject(values)); }
             }
-            return found;
+            return new ManagementObjectCollection(found);
         }
+
+        public void Dispose() { }
 
         private static IEnumerable<Dictionary<string, object>> Instances(string className)
         {
