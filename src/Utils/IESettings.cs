@@ -7,9 +7,9 @@ namespace IEProxyManagerWin.Utils
     {
         [DllImport("wininet.dll", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern bool InternetSetOption(
-            nint hInternet,
+            IntPtr hInternet,
             int dwOption,
-            nint lpBuffer,
+            IntPtr lpBuffer,
             int dwBufferLength
         );
 
