@@ -273,7 +273,7 @@ namespace IEProxyManagerWin
                 }
                 else
                 {
-                    rulesForm.Modify(rules, index, ((index >= (rules.Count - 1)) ? false : true));
+                    rulesForm.Modify(rules, index, index < rules.Count - 1);
                 }
 
                 if (rulesForm.ItemChanged)
