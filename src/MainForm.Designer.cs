@@ -71,7 +71,7 @@ namespace IEProxyManagerWin
             notifyIcon.ShowBalloonTip(1000);
         }
 
-        private void notifyIcon1_MouseDown(object sender, MouseEventArgs e)
+        private void notifyIcon_MouseDown(object sender, MouseEventArgs e)
         {
             if (e.Button == System.Windows.Forms.MouseButtons.Left)
             {
@@ -218,7 +218,7 @@ namespace IEProxyManagerWin
             Start();
         }
 
-        private void contextMenuStrip1_Opening(object sender, System.ComponentModel.CancelEventArgs e)
+        private void contextMenu_Opening(object sender, System.ComponentModel.CancelEventArgs e)
         {
             startToolStripMenuItem.Text = (worker != null && worker.Running ? "Stop" : "Start");
             startupWithWindowsToolStripMenuItem.Checked = IEProxyManagerWin.Utils.Regedit.GetStartup();
@@ -335,7 +335,7 @@ namespace IEProxyManagerWin
             this.notifyIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIcon.Icon")));
             this.notifyIcon.Text = "IEProxyManager";
             this.notifyIcon.Visible = true;
-            this.notifyIcon.MouseDown += new System.Windows.Forms.MouseEventHandler(this.notifyIcon1_MouseDown);
+            this.notifyIcon.MouseDown += new System.Windows.Forms.MouseEventHandler(this.notifyIcon_MouseDown);
             // 
             // contextMenu
             // 
@@ -349,7 +349,7 @@ namespace IEProxyManagerWin
             this.closeToolStripMenuItem});
             this.contextMenu.Name = "contextMenuStrip1";
             this.contextMenu.Size = new System.Drawing.Size(191, 148);
-            this.contextMenu.Opening += new System.ComponentModel.CancelEventHandler(this.contextMenuStrip1_Opening);
+            this.contextMenu.Opening += new System.ComponentModel.CancelEventHandler(this.contextMenu_Opening);
             // 
             // startToolStripMenuItem
             // 
